@@ -1,0 +1,242 @@
+using System;
+using System.Windows.Forms;
+using System.IO;
+using System.Threading;
+using System.Diagnostics;
+using System.Reflection;
+using System.Text;
+using System.Collections.Generic;
+
+namespace Updater
+{
+    class Program
+    {
+        public static ManualResetEvent wait;
+
+        static string cur_dir;
+        static string game_name;
+        static string returnExecutable;
+        static bool forceAdmin;
+        static string tmp_patch_folder = "__patch";
+        static string error_log = "crafty_error.txt";
+        [STAThread]
+        static void Main(string[] args)
+        {
+            try
+            {
+                if (args.Length != 7 || args[0] != "CraftY")
+                {
+                    MessageBox.Show("updater cannot run directly");
+                    return;
+                }
+                returnExecutable = args[1];
+                forceAdmin = args[4] == "1";
+                cur_dir = args[5];
+                game_name = args[6];
+                try
+                {
+                    Process p = Process.GetProcessById(int.Parse(args[2]));
+                    p.WaitForExit();
+                }
+                catch (ArgumentException) { }
+
+                int stime = 1000;
+                Thread.Sleep(stime);
+                wait = new ManualResetEvent (false);
+                Thread worker = new Thread(new ThreadStart(t1));
+                worker.Start();
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                MainForm f = new MainForm();
+                Application.Run(f);
+            }
+            catch (Exception ex)
+            {
+                string file = Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log;
+                File.AppendAllText(file, "UPDATER[" + DateTime.Now.ToString() + "] " + ex + "\n\n");
+            }
+        }
+        private static void t1()
+        {
+            try
+            {
+                wait.WaitOne();
+                string[] dirs = Directory.GetDirectories(Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + tmp_patch_folder);
+                Array.Sort(dirs);
+                string[] patch_dirs = dirs;
+                for (int patch_index = 0; patch_index < patch_dirs.Length; ++patch_index)
+                {
+                    string patch_folder = patch_dirs[patch_index];
+                    long total_size = 0, finished_size = 0;
+                    string[] files = Directory.GetFiles(patch_folder, "*", SearchOption.AllDirectories);
+                    foreach (string fileName in files)
+                    {
+                        try
+                        {
+                            total_size += new FileInfo(fileName).Length;
+                        }
+                        catch { }
+                    }
+                    foreach (string _fileName in files)
+                    {
+                        try
+                        {
+                            FileInfo fileIn = new FileInfo(_fileName);
+
+                            if (fileIn.Name == "__del" && fileIn.Directory.Parent.Name == tmp_patch_folder)
+                            {
+                                StreamReader sr = fileIn.OpenText();
+                                string[] toDelete = sr.ReadToEnd().Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                                foreach (string line in toDelete)
+                                {
+                                    if (IsInsideGameDir(line))
+                                        File.Delete(line);
+                                }
+                                finished_size += fileIn.Length;
+                                MainForm.instance.percent = (double)finished_size / total_size;
+                                sr.Close();
+                                fileIn.Delete();
+                            }
+                            else
+                            {
+                                var stream1 = fileIn.Open(FileMode.Open, FileAccess.ReadWrite);
+                                Byte[] magic = new byte[5];
+                                int read = stream1.Read(magic, 0, 5);
+                                string s = new FileInfo(patch_folder).FullName;
+                                File.AppendAllText(
+                                    Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
+                                    "UPDATER[" + DateTime.Now.ToString() + "] LOG 1:\n" + cur_dir + "\n");
+                                File.AppendAllText(
+                                    Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
+                                    "UPDATER[" + DateTime.Now.ToString() + "] LOG 2:\n" + fileIn.FullName + "\n");
+                                File.AppendAllText(
+                                    Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
+                                    "UPDATER[" + DateTime.Now.ToString() + "] LOG 3:\n" + patch_folder + "\n");
+                                File.AppendAllText(
+                                    Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
+                                    "UPDATER[" + DateTime.Now.ToString() + "] LOG 4:\n" + s + "\n");
+                                File.AppendAllText(
+                                    Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
+                                    "UPDATER[" + DateTime.Now.ToString() + "] LOG 5:\n" + cur_dir + "\\" + fileIn.FullName.Replace(patch_folder, "") + "\n");
+                                File.AppendAllText(
+                                    Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
+                                    "UPDATER[" + DateTime.Now.ToString() + "] LOG 6:\n" + cur_dir + "\\" + fileIn.FullName.Replace(s, "") + "\n\n");
+
+                                FileInfo realfile = new FileInfo(cur_dir + "\\" + fileIn.FullName.Replace(s, ""));
+
+
+                                string m = Encoding.UTF8.GetString(magic);
+                                if (m.Equals("PDIFF"))
+                                {
+                                    FileStream fs = realfile.OpenWrite();
+                                    int skip_len = stream1.ReadByte() | (stream1.ReadByte() << 8) | (stream1.ReadByte() << 16) | (stream1.ReadByte() << 24);
+                                    int fileLen = stream1.ReadByte() | (stream1.ReadByte() << 8) | (stream1.ReadByte() << 16) | (stream1.ReadByte() << 24);
+                                    magic = new byte[skip_len];
+                                    while (stream1.Position < stream1.Length)
+                                    {
+                                        int skip = stream1.ReadByte() | (stream1.ReadByte() << 8) | (stream1.ReadByte() << 16) | (stream1.ReadByte() << 24);
+                                        int _read = stream1.Read(magic, 0, skip_len);
+                                        fs.Position = ((long)skip) * skip_len;
+                                        fs.Write(magic, 0, _read);
+                                    }
+                                    finished_size += fileIn.Length;
+                                    MainForm.instance.percent = (double)finished_size / total_size;
+                                    stream1.Close();
+                                    fs.SetLength(fileLen);
+                                    fs.Close();
+                                    fileIn.Delete();
+                                }
+                                else
+                                {
+                                    stream1.Seek(-5, SeekOrigin.End);
+                                    stream1.Read(magic, 0, 5);
+                                    m = Encoding.UTF8.GetString(magic);
+                                    if (m.Equals("BDIFF"))
+                                    {
+                                        stream1.SetLength(stream1.Length - 5);
+                                        stream1.Close();
+                                        if (bcdiff_path == null)
+                                        {
+                                            bcdiff_path = Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + Guid.NewGuid() + ".exe";
+                                            Directory.CreateDirectory(new FileInfo(bcdiff_path).DirectoryName);
+                                            FileStream outputStream = File.OpenWrite(bcdiff_path);
+                                            Stream assembly = Assembly.GetExecutingAssembly().GetManifestResourceStream("bc");
+                                            Program.CopyTo(assembly, outputStream);
+                                            outputStream.Close();
+                                            assembly.Close();
+                                        }
+                                        ProcessStartInfo processInfo = new ProcessStartInfo();
+                                        processInfo.Arguments = "-d -s \"" + realfile.FullName + "\" \"" + fileIn.FullName + "\" \"" + realfile.FullName + "_out\"";
+                                        processInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                                        processInfo.WorkingDirectory = Environment.CurrentDirectory;
+                                        processInfo.UseShellExecute = false;
+                                        processInfo.RedirectStandardError = true;
+
+                                        processInfo.FileName = bcdiff_path;
+                                        var process = Process.Start(processInfo);
+                                        process.WaitForExit();
+                                        realfile.Delete();
+                                        File.Move(realfile.FullName + "_out", realfile.FullName);
+
+                                        finished_size += fileIn.Length;
+                                        MainForm.instance.percent = (double)finished_size / total_size;
+                                    }
+                                    else
+                                    {
+                                        stream1.Close();
+                                        realfile.Delete();
+                                        while (realfile.Exists)
+                                            realfile.Refresh();
+                                        fileIn.MoveTo(realfile.FullName);
+
+
+                                        finished_size += fileIn.Length;
+                                        MainForm.instance.percent = (double)finished_size / total_size;
+                                    }
+                                }
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            File.AppendAllText(
+                                Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
+                                "UPDATER[" + DateTime.Now.ToString() + "] " + e + "\n\n");
+                        }
+                    }
+                }
+                Thread.Sleep(1000);
+                if (bcdiff_path != null) {
+                    File.Delete(bcdiff_path);
+                }
+                ProcessStartInfo _processInfo = new ProcessStartInfo (returnExecutable);
+                if (forceAdmin) {
+                    _processInfo.Verb = "runas";
+                }
+                Process.Start(_processInfo);
+                Application.Exit();
+            }
+            catch (Exception e)
+            {
+                File.AppendAllText(
+                    Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
+                    "UPDATER[" + DateTime.Now.ToString() + "] " + e + "\n\n");
+            }
+        }
+        static string bcdiff_path = null;
+
+        private static bool IsInsideGameDir(string path)
+        {
+            string baseDir = Path.GetFullPath(string.IsNullOrEmpty(cur_dir) ? "." : cur_dir).TrimEnd('\\', '/') + "\\";
+            string full = Path.GetFullPath(path);
+            return full.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static void CopyTo(Stream input, Stream output)
+        {
+            byte[] buffer = new byte[16 * 1024];
+            int len;
+            while ((len = input.Read(buffer, 0, buffer.Length)) > 0)
+                output.Write(buffer, 0, len);
+        }
+    }
+}
