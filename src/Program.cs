@@ -226,7 +226,7 @@ namespace Updater
 
         private static bool IsInsideGameDir(string path)
         {
-            string baseDir = Path.GetFullPath(string.IsNullOrEmpty(cur_dir) ? "." : cur_dir).TrimEnd('\\', '/') + "\\";
+            string baseDir = Path.GetFullPath(string.IsNullOrEmpty(cur_dir) ? "." : cur_dir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             string full = Path.GetFullPath(path);
             return full.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase);
         }
