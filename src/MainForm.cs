@@ -10,6 +10,7 @@ namespace Updater
         public double percent = 0;
         public static MainForm instance;
         private System.ComponentModel.IContainer components = null;
+        private System.Windows.Forms.Timer timer;
         public MainForm()
         {
             instance = this;
@@ -48,7 +49,12 @@ namespace Updater
         }
         private void InitializeComponent()
         {
+            this.components = new System.ComponentModel.Container();
+            this.timer = new System.Windows.Forms.Timer(this.components);
             this.SuspendLayout();
+            this.timer.Enabled = true;
+            this.timer.Interval = 100;
+            this.timer.Tick += (s, ev) => Invalidate();
             this.AutoScaleDimensions = new SizeF(6F, 13F);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.BackColor = Color.Black;
