@@ -17,7 +17,7 @@ namespace Updater.Tests
         static readonly string token = Regex.Match(source, "args\\[0\\] != \"(\\w+)\"").Groups[1].Value;
         static readonly string tempFolder = Regex.Match(source, "\"TEMP\"\\) \\+ \"\\\\\\\\(\\w+)\\\\\\\\").Groups[1].Value;
 
-        readonly string root, game, work, patch, started;
+        readonly string root, game, work, patch, started, restart;
 
         public UpdaterTests()
         {
@@ -29,7 +29,7 @@ namespace Updater.Tests
             started = Path.Combine(root, "started");
             Directory.CreateDirectory(game);
             Directory.CreateDirectory(patch);
-            string restart = Path.Combine(root, "restart.sh");
+            restart = Path.Combine(root, "restart.sh");
             File.WriteAllText(restart, "#!/bin/sh\ntouch '" + started + "'\n");
             File.SetUnixFileMode(restart, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         }
@@ -46,7 +46,7 @@ namespace Updater.Tests
         {
             ProcessStartInfo info = new ProcessStartInfo("mono");
             foreach (string arg in new[] { Path.Combine(project, "bin", "Debug", "net48", "Updater.exe"), first,
-                Path.Combine(root, "restart.sh"), "2147483647", "0", "0", game, Path.GetFileName(work) })
+                restart, "2147483647", "0", "0", game, Path.GetFileName(work) })
                 info.ArgumentList.Add(arg);
             info.Environment["TEMP"] = Path.Combine(root, "temp");
             info.Environment["MONO_IOMAP"] = "all";
