@@ -34,10 +34,11 @@ namespace Updater
             g.DrawString("Installing", f, Brushes.White, 10, 10);
             g.FillRectangle(Brushes.White, 10, 30, 380, 20);
             g.FillRectangle(Brushes.Black, 11, 31, (float)(378 * percent), 18);
-            g.Clip = new Region(new Rectangle(11, 31, (int)(378 * percent), 18));
+            g.SetClip(new Rectangle(11, 31, (int)(378 * percent), 18));
             g.DrawString(s, f, Brushes.White, r);
-            g.Clip = new Region(new Rectangle(11 + (int)(378 * percent), 31, (int)(378 * (1 - percent)), 18));
+            g.SetClip(new Rectangle(11 + (int)(378 * percent), 31, (int)(378 * (1 - percent)), 18));
             g.DrawString(s, f, Brushes.Black, r);
+            f.Dispose();
         }
         protected override void Dispose(bool disposing)
         {

@@ -87,6 +87,7 @@ namespace Updater
                             {
                                 StreamReader sr = fileIn.OpenText();
                                 string[] toDelete = sr.ReadToEnd().Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                                sr.Close();
                                 foreach (string line in toDelete)
                                 {
                                     if (IsInsideGameDir(line))
@@ -94,7 +95,6 @@ namespace Updater
                                 }
                                 finished_size += fileIn.Length;
                                 MainForm.instance.percent = (double)finished_size / total_size;
-                                sr.Close();
                                 fileIn.Delete();
                             }
                             else
@@ -148,7 +148,7 @@ namespace Updater
                                 }
                                 else
                                 {
-                                    stream1.Seek(-5, SeekOrigin.End);
+                                    stream1.Seek(-Math.Min(5, stream1.Length), SeekOrigin.End);
                                     stream1.Read(magic, 0, 5);
                                     m = Encoding.UTF8.GetString(magic);
                                     if (m.Equals("BDIFF"))
@@ -174,12 +174,19 @@ namespace Updater
 
                                         processInfo.FileName = bcdiff_path;
                                         var process = Process.Start(processInfo);
+                                        string bc_error = process.StandardError.ReadToEnd();
                                         process.WaitForExit();
+                                        if (process.ExitCode != 0)
+                                        {
+                                            File.AppendAllText(fileIn.FullName, "BDIFF");
+                                            throw new Exception("bc exited with code " + process.ExitCode + ": " + bc_error);
+                                        }
                                         realfile.Delete();
                                         File.Move(realfile.FullName + "_out", realfile.FullName);
 
                                         finished_size += fileIn.Length;
                                         MainForm.instance.percent = (double)finished_size / total_size;
+                                        fileIn.Delete();
                                     }
                                     else
                                     {
@@ -187,6 +194,7 @@ namespace Updater
                                         realfile.Delete();
                                         while (realfile.Exists)
                                             realfile.Refresh();
+                                        realfile.Directory.Create();
                                         fileIn.MoveTo(realfile.FullName);
 
 
@@ -220,6 +228,7 @@ namespace Updater
                 File.AppendAllText(
                     Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
                     "UPDATER[" + DateTime.Now.ToString() + "] " + e + "\n\n");
+                Application.Exit();
             }
         }
         static string bcdiff_path = null;

@@ -89,9 +89,11 @@ namespace Updater.Tests
             Write(Path.Combine(patch, "001", "a.txt"), "first folder");
             Write(Path.Combine(patch, "001", "sub", "b.txt"), "first folder, sub");
             Write(Path.Combine(patch, "002", "a.txt"), "second folder");
+            Write(Path.Combine(patch, "002", "new", "c.txt"), "second folder, new folder");
             Run();
             Assert.Equal("second folder", File.ReadAllText(Path.Combine(game, "a.txt")));
             Assert.Equal("first folder, sub", File.ReadAllText(Path.Combine(game, "sub", "b.txt")));
+            Assert.Equal("second folder, new folder", File.ReadAllText(Path.Combine(game, "new", "c.txt")));
         }
 
         [Fact]
@@ -127,6 +129,7 @@ namespace Updater.Tests
             Run();
             Assert.Equal(changed, File.ReadAllText(Path.Combine(game, "c.txt")));
             Assert.Empty(Directory.GetFiles(work, "*.exe"));
+            Assert.False(File.Exists(patchFile));
         }
 
         [Fact]
@@ -139,11 +142,22 @@ namespace Updater.Tests
         [Fact]
         public void AFileThatCannotBeAppliedIsLoggedAndTheOthersAreApplied()
         {
-            Write(Path.Combine(patch, "001", "missing", "x.txt"), "no folder for me");
+            Write(Path.Combine(game, "x.txt"), "old text");
+            Write(Path.Combine(patch, "001", "x.txt"), "not a diff for x.txtBDIFF");
             Write(Path.Combine(patch, "001", "y.txt"), "applied anyway");
             Run();
-            Assert.Contains("DirectoryNotFoundException", Log());
+            Run();
+            Assert.Contains("bc exited", Log());
+            Assert.Equal("old text", File.ReadAllText(Path.Combine(game, "x.txt")));
             Assert.Equal("applied anyway", File.ReadAllText(Path.Combine(game, "y.txt")));
+        }
+
+        [Fact]
+        public void AMissingPatchFolderIsLoggedAndTheUpdaterEnds()
+        {
+            Directory.Delete(patch);
+            Run();
+            Assert.Contains("DirectoryNotFoundException", Log());
         }
 
         [Fact]
