@@ -79,6 +79,7 @@ namespace Updater
                     }
                     foreach (string _fileName in files)
                     {
+                        FileStream stream1 = null, fs = null;
                         try
                         {
                             FileInfo fileIn = new FileInfo(_fileName);
@@ -99,7 +100,7 @@ namespace Updater
                             }
                             else
                             {
-                                var stream1 = fileIn.Open(FileMode.Open, FileAccess.ReadWrite);
+                                stream1 = fileIn.Open(FileMode.Open, FileAccess.ReadWrite);
                                 Byte[] magic = new byte[5];
                                 int read = stream1.Read(magic, 0, 5);
                                 string s = new FileInfo(patch_folder).FullName;
@@ -128,7 +129,7 @@ namespace Updater
                                 string m = Encoding.UTF8.GetString(magic);
                                 if (m.Equals("PDIFF"))
                                 {
-                                    FileStream fs = realfile.OpenWrite();
+                                    fs = realfile.OpenWrite();
                                     int skip_len = stream1.ReadByte() | (stream1.ReadByte() << 8) | (stream1.ReadByte() << 16) | (stream1.ReadByte() << 24);
                                     int fileLen = stream1.ReadByte() | (stream1.ReadByte() << 8) | (stream1.ReadByte() << 16) | (stream1.ReadByte() << 24);
                                     magic = new byte[skip_len];
@@ -206,6 +207,8 @@ namespace Updater
                         }
                         catch (Exception e)
                         {
+                            if (stream1 != null) stream1.Close();
+                            if (fs != null) fs.Close();
                             File.AppendAllText(
                                 Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
                                 "UPDATER[" + DateTime.Now.ToString() + "] " + e + "\n\n");
