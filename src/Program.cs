@@ -43,7 +43,7 @@ namespace Updater
                 int stime = 1000;
                 Thread.Sleep(stime);
                 wait = new ManualResetEvent (false);
-                Thread worker = new Thread(new ThreadStart(t1));
+                Thread worker = new Thread(new ThreadStart(ApplyPatches));
                 worker.Start();
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
@@ -56,7 +56,7 @@ namespace Updater
                 File.AppendAllText(file, "UPDATER[" + DateTime.Now.ToString() + "] " + ex + "\n\n");
             }
         }
-        private static void t1()
+        private static void ApplyPatches()
         {
             try
             {

@@ -13,7 +13,7 @@ namespace Updater.Tests
     {
         static readonly string project = FindProject();
         static readonly string source = File.ReadAllText(Path.Combine(project, "src", "Program.cs"));
-        // The token Main checks and the folder t1 reads under TEMP, as Program.cs names them.
+        // The token Main checks and the folder ApplyPatches reads under TEMP, as Program.cs names them.
         static readonly string token = Regex.Match(source, "args\\[0\\] != \"(\\w+)\"").Groups[1].Value;
         static readonly string tempFolder = Regex.Match(source, "\"TEMP\"\\) \\+ \"\\\\\\\\(\\w+)\\\\\\\\").Groups[1].Value;
 
