@@ -13,7 +13,7 @@ namespace Updater
     {
         public static ManualResetEvent wait;
 
-        static string cur_dir;
+        static string game_dir;
         static string game_name;
         static string returnExecutable;
         static bool forceAdmin;
@@ -31,7 +31,7 @@ namespace Updater
                 }
                 returnExecutable = args[1];
                 forceAdmin = args[4] == "1";
-                cur_dir = args[5];
+                game_dir = args[5];
                 game_name = args[6];
                 try
                 {
@@ -77,12 +77,12 @@ namespace Updater
                         }
                         catch { }
                     }
-                    foreach (string _fileName in files)
+                    foreach (string fileName in files)
                     {
-                        FileStream stream1 = null, fs = null;
+                        FileStream patchStream = null, fs = null;
                         try
                         {
-                            FileInfo fileIn = new FileInfo(_fileName);
+                            FileInfo fileIn = new FileInfo(fileName);
 
                             if (fileIn.Name == "__del" && fileIn.Directory.Parent.Name == tmp_patch_folder)
                             {
@@ -100,13 +100,13 @@ namespace Updater
                             }
                             else
                             {
-                                stream1 = fileIn.Open(FileMode.Open, FileAccess.ReadWrite);
+                                patchStream = fileIn.Open(FileMode.Open, FileAccess.ReadWrite);
                                 Byte[] magic = new byte[5];
-                                int read = stream1.Read(magic, 0, 5);
-                                string s = new FileInfo(patch_folder).FullName;
+                                int read = patchStream.Read(magic, 0, 5);
+                                string full_patch_folder = new FileInfo(patch_folder).FullName;
                                 File.AppendAllText(
                                     Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
-                                    "UPDATER[" + DateTime.Now.ToString() + "] LOG 1:\n" + cur_dir + "\n");
+                                    "UPDATER[" + DateTime.Now.ToString() + "] LOG 1:\n" + game_dir + "\n");
                                 File.AppendAllText(
                                     Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
                                     "UPDATER[" + DateTime.Now.ToString() + "] LOG 2:\n" + fileIn.FullName + "\n");
@@ -115,56 +115,56 @@ namespace Updater
                                     "UPDATER[" + DateTime.Now.ToString() + "] LOG 3:\n" + patch_folder + "\n");
                                 File.AppendAllText(
                                     Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
-                                    "UPDATER[" + DateTime.Now.ToString() + "] LOG 4:\n" + s + "\n");
+                                    "UPDATER[" + DateTime.Now.ToString() + "] LOG 4:\n" + full_patch_folder + "\n");
                                 File.AppendAllText(
                                     Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
-                                    "UPDATER[" + DateTime.Now.ToString() + "] LOG 5:\n" + cur_dir + "\\" + fileIn.FullName.Replace(patch_folder, "") + "\n");
+                                    "UPDATER[" + DateTime.Now.ToString() + "] LOG 5:\n" + game_dir + "\\" + fileIn.FullName.Replace(patch_folder, "") + "\n");
                                 File.AppendAllText(
                                     Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
-                                    "UPDATER[" + DateTime.Now.ToString() + "] LOG 6:\n" + cur_dir + "\\" + fileIn.FullName.Replace(s, "") + "\n\n");
+                                    "UPDATER[" + DateTime.Now.ToString() + "] LOG 6:\n" + game_dir + "\\" + fileIn.FullName.Replace(full_patch_folder, "") + "\n\n");
 
-                                FileInfo realfile = new FileInfo(cur_dir + "\\" + fileIn.FullName.Replace(s, ""));
+                                FileInfo realfile = new FileInfo(game_dir + "\\" + fileIn.FullName.Replace(full_patch_folder, ""));
 
 
                                 string m = Encoding.UTF8.GetString(magic);
                                 if (m.Equals("PDIFF"))
                                 {
                                     fs = realfile.OpenWrite();
-                                    int skip_len = stream1.ReadByte() | (stream1.ReadByte() << 8) | (stream1.ReadByte() << 16) | (stream1.ReadByte() << 24);
-                                    int fileLen = stream1.ReadByte() | (stream1.ReadByte() << 8) | (stream1.ReadByte() << 16) | (stream1.ReadByte() << 24);
+                                    int skip_len = patchStream.ReadByte() | (patchStream.ReadByte() << 8) | (patchStream.ReadByte() << 16) | (patchStream.ReadByte() << 24);
+                                    int fileLen = patchStream.ReadByte() | (patchStream.ReadByte() << 8) | (patchStream.ReadByte() << 16) | (patchStream.ReadByte() << 24);
                                     magic = new byte[skip_len];
-                                    while (stream1.Position < stream1.Length)
+                                    while (patchStream.Position < patchStream.Length)
                                     {
-                                        int skip = stream1.ReadByte() | (stream1.ReadByte() << 8) | (stream1.ReadByte() << 16) | (stream1.ReadByte() << 24);
-                                        int _read = stream1.Read(magic, 0, skip_len);
+                                        int skip = patchStream.ReadByte() | (patchStream.ReadByte() << 8) | (patchStream.ReadByte() << 16) | (patchStream.ReadByte() << 24);
+                                        int _read = patchStream.Read(magic, 0, skip_len);
                                         fs.Position = ((long)skip) * skip_len;
                                         fs.Write(magic, 0, _read);
                                     }
                                     finished_size += fileIn.Length;
                                     MainForm.instance.percent = (double)finished_size / total_size;
-                                    stream1.Close();
+                                    patchStream.Close();
                                     fs.SetLength(fileLen);
                                     fs.Close();
                                     fileIn.Delete();
                                 }
                                 else
                                 {
-                                    stream1.Seek(-Math.Min(5, stream1.Length), SeekOrigin.End);
-                                    stream1.Read(magic, 0, 5);
+                                    patchStream.Seek(-Math.Min(5, patchStream.Length), SeekOrigin.End);
+                                    patchStream.Read(magic, 0, 5);
                                     m = Encoding.UTF8.GetString(magic);
                                     if (m.Equals("BDIFF"))
                                     {
-                                        stream1.SetLength(stream1.Length - 5);
-                                        stream1.Close();
+                                        patchStream.SetLength(patchStream.Length - 5);
+                                        patchStream.Close();
                                         if (bcdiff_path == null)
                                         {
                                             bcdiff_path = Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + Guid.NewGuid() + ".exe";
                                             Directory.CreateDirectory(new FileInfo(bcdiff_path).DirectoryName);
                                             FileStream outputStream = File.OpenWrite(bcdiff_path);
-                                            Stream assembly = Assembly.GetExecutingAssembly().GetManifestResourceStream("bc");
-                                            Program.CopyTo(assembly, outputStream);
+                                            Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream("bc");
+                                            Program.CopyTo(resource, outputStream);
                                             outputStream.Close();
-                                            assembly.Close();
+                                            resource.Close();
                                         }
                                         ProcessStartInfo processInfo = new ProcessStartInfo();
                                         processInfo.Arguments = "-d -s \"" + realfile.FullName + "\" \"" + fileIn.FullName + "\" \"" + realfile.FullName + "_out\"";
@@ -191,7 +191,7 @@ namespace Updater
                                     }
                                     else
                                     {
-                                        stream1.Close();
+                                        patchStream.Close();
                                         realfile.Delete();
                                         while (realfile.Exists)
                                             realfile.Refresh();
@@ -207,7 +207,7 @@ namespace Updater
                         }
                         catch (Exception e)
                         {
-                            if (stream1 != null) stream1.Close();
+                            if (patchStream != null) patchStream.Close();
                             if (fs != null) fs.Close();
                             File.AppendAllText(
                                 Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
@@ -219,11 +219,11 @@ namespace Updater
                 if (bcdiff_path != null) {
                     File.Delete(bcdiff_path);
                 }
-                ProcessStartInfo _processInfo = new ProcessStartInfo (returnExecutable);
+                ProcessStartInfo gameStartInfo = new ProcessStartInfo (returnExecutable);
                 if (forceAdmin) {
-                    _processInfo.Verb = "runas";
+                    gameStartInfo.Verb = "runas";
                 }
-                Process.Start(_processInfo);
+                Process.Start(gameStartInfo);
                 Application.Exit();
             }
             catch (Exception e)
@@ -238,7 +238,7 @@ namespace Updater
 
         private static bool IsInsideGameDir(string path)
         {
-            string baseDir = Path.GetFullPath(string.IsNullOrEmpty(cur_dir) ? "." : cur_dir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            string baseDir = Path.GetFullPath(string.IsNullOrEmpty(game_dir) ? "." : game_dir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             string full = Path.GetFullPath(path);
             return full.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase);
         }
