@@ -40,8 +40,7 @@ namespace Updater
                 }
                 catch (ArgumentException) { }
 
-                int stime = 1000;
-                Thread.Sleep(stime);
+                Thread.Sleep(1000);
                 wait = new ManualResetEvent (false);
                 Thread worker = new Thread(new ThreadStart(ApplyPatches));
                 worker.Start();
@@ -61,9 +60,8 @@ namespace Updater
             try
             {
                 wait.WaitOne();
-                string[] dirs = Directory.GetDirectories(Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + tmp_patch_folder);
-                Array.Sort(dirs);
-                string[] patch_dirs = dirs;
+                string[] patch_dirs = Directory.GetDirectories(Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + tmp_patch_folder);
+                Array.Sort(patch_dirs);
                 for (int patch_index = 0; patch_index < patch_dirs.Length; ++patch_index)
                 {
                     string patch_folder = patch_dirs[patch_index];
@@ -102,7 +100,7 @@ namespace Updater
                             {
                                 patchStream = fileIn.Open(FileMode.Open, FileAccess.ReadWrite);
                                 Byte[] magic = new byte[5];
-                                int read = patchStream.Read(magic, 0, 5);
+                                patchStream.Read(magic, 0, 5);
                                 string full_patch_folder = new FileInfo(patch_folder).FullName;
                                 File.AppendAllText(
                                     Environment.GetEnvironmentVariable("TEMP") + "\\Crafty\\" + game_name + "\\" + error_log,
@@ -136,9 +134,9 @@ namespace Updater
                                     while (patchStream.Position < patchStream.Length)
                                     {
                                         int skip = patchStream.ReadByte() | (patchStream.ReadByte() << 8) | (patchStream.ReadByte() << 16) | (patchStream.ReadByte() << 24);
-                                        int _read = patchStream.Read(magic, 0, skip_len);
+                                        int read = patchStream.Read(magic, 0, skip_len);
                                         fs.Position = ((long)skip) * skip_len;
-                                        fs.Write(magic, 0, _read);
+                                        fs.Write(magic, 0, read);
                                     }
                                     finished_size += fileIn.Length;
                                     MainForm.instance.percent = (double)finished_size / total_size;
